@@ -1,0 +1,9 @@
+using System;
+
+namespace ValneRa.Server
+{
+    class UpdateException : Exception
+    {
+        public UpdateException(string message) : base(message) { }
+    }
+}
