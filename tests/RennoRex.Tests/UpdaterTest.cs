@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using SOLVOFENUpdaterUtilities;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RennoRex.Tests
+{
+    /// <summary>
+    /// Each test starts on an empty settings file, in the updater's folder of this machine; the file
+    /// that was there is put back afterwards. Run() starts RennoRex.exe under Mono as the README does.
+    /// </summary>
+    public abstract class UpdaterTest : IDisposable
+    {
+        protected static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RennoRex.exe");
+        protected static readonly string Stubs = FindStubs();
+        private static readonly string SettingsFile = Path.Combine(UpdaterHelpers.UpdaterFolder, "ProductSettings.xml");
+        protected readonly string Temp = Path.Combine(Path.GetTempPath(), "rennorex-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string _backup;
+
+        protected UpdaterTest()
+        {
+            Directory.CreateDirectory(Temp);
+            _backup = Path.Combine(Temp, "ProductSettings.xml");
+            if (File.Exists(SettingsFile))
+            {
+                File.Move(SettingsFile, _backup);
+            }
+            WriteLocalConfig("http://127.0.0.1:9/Updates.asmx", null);
+        }
+
+        protected static KeyValuePair<string, string> Pair(string name, string version)
+        {
+            return new KeyValuePair<string, string>(name, version);
+        }
+
+        protected static void WriteLocalConfig(string webService, string updateServer)
+        {
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(Exe), "RennoRex.local.config"),
+                "<appSettings>\n  <add key=\"tscupdater_webservice\" value=\"" + webService + "\" />\n" +
+                (updateServer == null ? "" : "  <add key=\"UpdateServer\" value=\"" + updateServer + "\" />\n") +
+                "</appSettings>\n");
+        }
+
+        protected int Run(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(Temp, "eventlog");
+            info.EnvironmentVariables["SCHTASKS_DIR"] = Path.Combine(Temp, "tasks");
+            info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            using (var process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        private static string FindStubs()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+            {
+                dir = dir.Parent;
+            }
+            return Path.Combine(dir.FullName, "stubs");
+        }
+
+        public virtual void Dispose()
+        {
+            File.Delete(SettingsFile);
+            if (File.Exists(_backup))
+            {
+                File.Move(_backup, SettingsFile);
+            }
+            Directory.Delete(Temp, true);
+        }
+    }
+}
