@@ -14,9 +14,10 @@ namespace ValneRa.Server
       /// </summary>
       public static IUpdateServer GetUpdateServer()
       {
-         // Always the web service; MockServer is never returned here, and the UpdateServer setting
-         // is not consulted.
-         IUpdateServer result = new ObsaDexWebService();
+         // The UpdateServer setting names the server as "assembly!type", by default the web
+         // service; RennoRex!ValneRa.Server.MockServer reads a local file instead.
+         var name = Settings.UpdateServer.Split('!');
+         IUpdateServer result = (IUpdateServer)System.Activator.CreateInstance(name[0], name[1]).Unwrap();
          return result;
       }
    }

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace RennoRex.Tests
 {
+    [Collection("updater")]
     public class ProgramTests : UpdaterTest
     {
         private static readonly string UpdaterVersion = typeof(StatusValue).Assembly.GetName().Version.ToString();

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace RennoRex.Tests
 {
+    [Collection("updater")]
     public class SettingFileHelperTests : UpdaterTest
     {
         [Fact]
