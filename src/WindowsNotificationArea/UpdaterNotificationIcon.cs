@@ -59,8 +59,7 @@ namespace ValneRa.WindowsNotificationArea
 
             _windowsNotificationIcon = new NotifyIcon();
             //strip off the executable file name from the path.
-            var dir = Assembly.GetExecutingAssembly().Location;
-            dir = dir.Remove(dir.LastIndexOf('\\'));
+            var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The icon file is expected in the same folder as the executing assembly.
             _windowsNotificationIcon.Icon = new Icon(Path.Combine(dir, "SOLVOFENIcon.ico"));
             _windowsNotificationIcon.Text = _manager.GetString("WNA_Text");
