@@ -60,10 +60,7 @@ namespace RennoRex.Tests
             Run("add", "Snagit", "13.1.2");
             Run("add", "Snagit", "13.0.0");
             Run("add", "Camtasia Studio", "9.0");
-            var file = Path.Combine(UpdaterHelpers.UpdaterFolder, "ProductSettings.xml");
-            var document = XDocument.Load(file);
-            document.Root.Elements().Single(e => (string)e.Attribute("Version") == "13.0.0").SetElementValue("ManualModeOnly", true);
-            document.Save(file);
+            SetManualModeOnly(Pair("Snagit", "13.0.0"));
             using (var update = new ProductUpdateViewModel(Pair("Camtasia Studio", "9.0")))
             {
                 update.NextRun = DateTime.Now.AddHours(1);

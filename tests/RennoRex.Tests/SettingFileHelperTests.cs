@@ -1,7 +1,4 @@
-using System.Collections;
-using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using SOLVOFENUpdaterUtilities;
 using Xunit;
 
@@ -14,10 +11,7 @@ namespace RennoRex.Tests
         public void SavingTheUpdateStateKeepsTheSettingsAndAddsNoEntry()
         {
             SettingFileHelper.CreateDefaultSettingsForProduct(Pair("Snagit", "13.0.0"));
-            var file = Path.Combine(UpdaterHelpers.UpdaterFolder, "ProductSettings.xml");
-            var document = XDocument.Load(file);
-            document.Root.Element("Product").SetElementValue("ManualModeOnly", true);
-            document.Save(file);
+            SetManualModeOnly(Pair("Snagit", "13.0.0"));
 
             using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
             {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Linq;
 using SOLVOFENUpdaterUtilities;
 using Xunit;
 
@@ -98,6 +99,17 @@ namespace RennoRex.Tests
                 update.NextVersion = nextVersion;
                 update.SaveToSettingsFile();
             }
+        }
+
+        /// <summary>
+        /// Sets ManualModeOnly of a product's entry, as a hand edit of the settings file would.
+        /// </summary>
+        protected static void SetManualModeOnly(KeyValuePair<string, string> product)
+        {
+            var document = XDocument.Load(SettingsFile);
+            document.Root.Elements().Single(e => (string)e.Attribute("Name") == product.Key && (string)e.Attribute("Version") == product.Value)
+                .SetElementValue("ManualModeOnly", true);
+            document.Save(SettingsFile);
         }
 
         protected static void WriteLocalConfig(string webService, string updateServer)
