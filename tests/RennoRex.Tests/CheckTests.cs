@@ -61,7 +61,7 @@ namespace RennoRex.Tests
             Run("add", "Snagit", "13.0.0");
             Run("add", "Camtasia Studio", "9.0");
             SetManualModeOnly(Pair("Snagit", "13.0.0"));
-            using (var update = new ProductUpdateViewModel(Pair("Camtasia Studio", "9.0")))
+            using (var update = Update("Camtasia Studio", "9.0"))
             {
                 update.NextRun = DateTime.Now.AddHours(1);
                 update.SaveToSettingsFile();
@@ -69,10 +69,10 @@ namespace RennoRex.Tests
 
             Assert.Equal(1, Run("all"));
 
-            using (var done = new ProductUpdateViewModel(Pair("Snagit", "13.1.1")))
-            using (var marketing = new ProductUpdateViewModel(Pair("Snagit", "13.1.2")))
-            using (var manual = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
-            using (var notDue = new ProductUpdateViewModel(Pair("Camtasia Studio", "9.0")))
+            using (var done = Update("Snagit", "13.1.1"))
+            using (var marketing = Update("Snagit", "13.1.2"))
+            using (var manual = Update("Snagit", "13.0.0"))
+            using (var notDue = Update("Camtasia Studio", "9.0"))
             {
                 Assert.Equal("Done", done.Message);
                 Assert.InRange(done.NextRun, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));

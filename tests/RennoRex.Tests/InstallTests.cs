@@ -24,11 +24,6 @@ namespace RennoRex.Tests
             }
         }
 
-        private static ProductUpdateViewModel Update(string name, string version)
-        {
-            return new ProductUpdateViewModel(Pair(name, version));
-        }
-
         [Fact]
         public void InstallDownloadsVerifiesAndInstallsTheUpdate()
         {

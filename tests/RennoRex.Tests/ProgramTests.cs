@@ -19,7 +19,7 @@ namespace RennoRex.Tests
             Assert.Equal(0, Run("add", "Snagit", "13.0.0"));
             Assert.Equal(0, Run("add", "Snagit", "13.0.0"));
             Assert.Equal(2, SettingFileHelper.NumberOfConfiguredProducts);
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 Assert.Equal(StatusValue.Stage_00_CheckingForUpdate, update.CurrentStatus);
                 Assert.True(update.NextRun <= System.DateTime.Now);
@@ -56,7 +56,7 @@ namespace RennoRex.Tests
         public void ResetErrorsClearsTheMessageAndGoesOnToTheUpdatePath()
         {
             Run("add", "Snagit", "13.0.0");
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 update.CurrentStatus = StatusValue.Stage_15_InstallationFailed;
                 update.Message = "Failed with 1620";
@@ -64,7 +64,7 @@ namespace RennoRex.Tests
             }
 
             Assert.Equal(1, Run("reseterrors", "Snagit", "13.0.0"));
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 Assert.Equal(StatusValue.Installed, update.CurrentStatus);
                 Assert.Equal(string.Empty, update.Message);

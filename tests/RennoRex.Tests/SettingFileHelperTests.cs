@@ -13,14 +13,14 @@ namespace RennoRex.Tests
             SettingFileHelper.CreateDefaultSettingsForProduct(Pair("Snagit", "13.0.0"));
             SetManualModeOnly(Pair("Snagit", "13.0.0"));
 
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 update.CurrentStatus = StatusValue.Availability;
                 update.Message = "Ready To Install";
                 update.InfoUrl = new System.Uri("http://www.updates.example/info");
                 update.SaveToSettingsFile();
             }
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "14.0.0")))
+            using (var update = Update("Snagit", "14.0.0"))
             {
                 update.Message = "Done";
                 update.SaveToSettingsFile();
@@ -28,7 +28,7 @@ namespace RennoRex.Tests
 
             Assert.Equal(1, SettingFileHelper.NumberOfConfiguredProducts);
             using (var setting = new ProductSettingViewModel(Pair("Snagit", "13.0.0")))
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 Assert.True(setting.ManualModeOnly);
                 Assert.Equal("ENU", setting.LanguageKey);
@@ -58,7 +58,7 @@ namespace RennoRex.Tests
         {
             SettingFileHelper.CreateDefaultSettingsForProduct(Pair("Snagit", "13.0.0"));
             SettingFileHelper.CreateDefaultSettingsForProduct(Pair("Snagit", "13.1.0"));
-            using (var update = new ProductUpdateViewModel(Pair("Snagit", "13.0.0")))
+            using (var update = Update("Snagit", "13.0.0"))
             {
                 update.NextVersion = "13.1.0";
                 Assert.True(update.NextVersionAlreadyInstalled());

@@ -92,6 +92,11 @@ namespace RennoRex.Tests
             return new KeyValuePair<string, string>(name, version);
         }
 
+        protected static ProductUpdateViewModel Update(string name, string version)
+        {
+            return new ProductUpdateViewModel(Pair(name, version));
+        }
+
         protected static void StoreNextVersion(KeyValuePair<string, string> product, string nextVersion)
         {
             using (var update = new ProductUpdateViewModel(product))
