@@ -267,7 +267,8 @@ namespace ValneRa
                     {
                         update.Dispose();
                     }
-                    return true;
+                    // No product is set for the update path, so the run ends here.
+                    return false;
                 default:
                     // Default form is "<product> <version> [install]", and the version must equal
                     // an installed version exactly, compared as ordinal text.

@@ -53,7 +53,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void ResetErrorsClearsTheMessageAndGoesOnToTheUpdatePath()
+        public void ResetErrorsClearsTheMessageAndExits()
         {
             Run("add", "Snagit", "13.0.0");
             using (var update = Update("Snagit", "13.0.0"))
@@ -63,7 +63,7 @@ namespace RennoRex.Tests
                 update.SaveToSettingsFile();
             }
 
-            Assert.Equal(1, Run("reseterrors", "Snagit", "13.0.0"));
+            Assert.Equal(0, Run("reseterrors", "Snagit", "13.0.0"));
             using (var update = Update("Snagit", "13.0.0"))
             {
                 Assert.Equal(StatusValue.Installed, update.CurrentStatus);
