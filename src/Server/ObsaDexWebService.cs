@@ -116,9 +116,9 @@ namespace ValneRa.Server
             var service = new ValneRa.obsadex.tscupdater.webservice.SolvofenUpdaterWebService();
             // Replaces the address the generated constructor reads from Settings.
             service.Url = url;
-            // -1 removes the timeout, so the call waits until the server answers or the connection
-            // fails.
-            service.Timeout = -1;
+            // 100 seconds, the protocol's own default: a server that never answers ends the call
+            // with a WebException instead of holding it.
+            service.Timeout = 100000;
             return service;
         }
     }

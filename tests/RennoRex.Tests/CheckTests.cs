@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using SOLVOFENUpdaterUtilities;
 using Xunit;
@@ -21,7 +24,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void CheckForNewVersionStaysQuietOnAVersionAlreadyFoundAMajorInProcessOrAnError()
+        public async Task CheckForNewVersionStaysQuietOnAVersionAlreadyFoundAMajorInProcessOrAnError()
         {
             Run("add", "Snagit", "13.0.0");
             Run("add", "Snagit", "12.0.0");
@@ -34,6 +37,20 @@ namespace RennoRex.Tests
 
             StoreNextVersion(Pair("Snagit", "12.0.0"), "12.5.0");
             Assert.Equal(1, Run("checkfornewversion", "Snagit", "12.0.0"));
+
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                WriteLocalConfig("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/Updates.asmx", null);
+                var run = Task.Run(() => Run("checkfornewversion", "Snagit", "12.0.0"));
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(3))));
+                Assert.Equal(0, await run);
+            }
+            finally
+            {
+                silent.Stop();
+            }
 
             WriteLocalConfig("http://127.0.0.1:9/Updates.asmx", null);
             Assert.Equal(0, Run("checkfornewversion", "Snagit", "12.0.0"));
