@@ -73,11 +73,11 @@ namespace ValneRa.obsadex.tscupdater.webservice {
             return ((UpdateInformation)(results[0]));
         }
         
-        public void CheckForUpdatesAsync(string product, string currentVersion, string language, string keyType, string key, string os, string dotNet, string processor, string bitness, int KeyVersion) {
-            this.CheckForUpdatesAsync(product, currentVersion, language, keyType, key, os, dotNet, processor, bitness, KeyVersion, null);
+        public void CheckForUpdatesAsync(string product, string currentVersion, string language, string keyType, string key, string os, string dotNet, string processor, string bitness, string osBitness, int KeyVersion) {
+            this.CheckForUpdatesAsync(product, currentVersion, language, keyType, key, os, dotNet, processor, bitness, osBitness, KeyVersion, null);
         }
         
-        public void CheckForUpdatesAsync(string product, string currentVersion, string language, string keyType, string key, string os, string dotNet, string processor, string bitness, int KeyVersion, object userState) {
+        public void CheckForUpdatesAsync(string product, string currentVersion, string language, string keyType, string key, string os, string dotNet, string processor, string bitness, string osBitness, int KeyVersion, object userState) {
             if ((this.CheckForUpdatesOperationCompleted == null)) {
                 this.CheckForUpdatesOperationCompleted = new System.Threading.SendOrPostCallback(this.OnCheckForUpdatesOperationCompleted);
             }
@@ -91,6 +91,7 @@ namespace ValneRa.obsadex.tscupdater.webservice {
                         dotNet,
                         processor,
                         bitness,
+                        osBitness,
                         KeyVersion}, this.CheckForUpdatesOperationCompleted, userState);
         }
         
