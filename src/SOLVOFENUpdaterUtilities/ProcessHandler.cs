@@ -6,7 +6,7 @@ namespace SOLVOFENUpdaterUtilities
     {
         /// <summary>
         /// Runs the file elevated, waits for it and returns its exit code. A refused elevation
-        /// throws "The operation was canceled by the user".
+        /// throws a Win32Exception with ERROR_CANCELLED (1223).
         /// </summary>
         public int OpenProcess(string file, string arguments)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -128,8 +129,10 @@ namespace ValneRa.StateClasses
             }
             catch (Exception ex)
             {
-                // The cancel condition is the result if a user selects no on the UAC prompt
-                if (!ex.Message.Contains("The operation was canceled by the user"))
+                // The cancel condition is the result if a user selects no on the UAC prompt:
+                // ERROR_CANCELLED (1223), whatever the language of its message
+                var win32 = ex as Win32Exception;
+                if (win32 == null || win32.NativeErrorCode != 1223)
                 {
                     errorCode = -1;
                     EventLogHelper.WriteTypeEntry(ex, EventLogEntryType.Warning);
