@@ -114,12 +114,18 @@ namespace ValneRa
                 // The list is created only for the update path, after the check modes have already
                 // returned.
                 _productsToBeChecked = new List<ProductSettingAndUpdate>();
-                GetListOfProjectsToBeUpdated();
-                CheckForUpdatesIfDueAndInstall();
-                foreach (var p in _productsToBeChecked)
+                try
                 {
-                    p.settings.Dispose();
-                    p.update.Dispose();
+                    GetListOfProjectsToBeUpdated();
+                    CheckForUpdatesIfDueAndInstall();
+                }
+                finally
+                {
+                    foreach (var p in _productsToBeChecked)
+                    {
+                        p.settings.Dispose();
+                        p.update.Dispose();
+                    }
                 }
             }
             catch (Exception e)
@@ -395,11 +401,15 @@ namespace ValneRa
                                 update.Message == "Installed" ? "yes" : "no", 
                                 update.NextRun.ToString(CultureInfo.InvariantCulture), 
                                 DateTime.Now.ToString(CultureInfo.InvariantCulture)));
+                            product.Dispose();
+                            update.Dispose();
                         }
                     }
                     else
                     {
                         Logging.Info(String.Format(CultureInfo.InvariantCulture, "Skipping product {0} because it is set to manual mode checking only!!", product.ProductName));
+                        product.Dispose();
+                        update.Dispose();
                     }
                 }
             }

@@ -185,13 +185,13 @@ namespace ValneRa.StateClasses
                   // duplicates are dropped in GetDotNetVersion.
                   GetDotNetVersion(ndpKey.OpenSubKey(versionKeyName), versionKeyName, versions);
 
-                  var subKey = ndpKey.OpenSubKey(versionKeyName);
+                  using (var subKey = ndpKey.OpenSubKey(versionKeyName))
                   if (subKey != null)
                   {
                      GetDotNetVersion(subKey.OpenSubKey("Client"), versionKeyName, versions);
                   }
 
-                  var openSubKey = ndpKey.OpenSubKey(versionKeyName);
+                  using (var openSubKey = ndpKey.OpenSubKey(versionKeyName))
                   if (openSubKey != null)
                   {
                      GetDotNetVersion(openSubKey.OpenSubKey("Full"), versionKeyName, versions);
@@ -205,6 +205,8 @@ namespace ValneRa.StateClasses
 
       private static void GetDotNetVersion(RegistryKey parentKey, string subVersionName, Collection<Version> versions)
       {
+         // The key is opened by the caller for this call alone and closed here.
+         using (parentKey)
          if (parentKey != null)
          {
             var installed = Convert.ToString(parentKey.GetValue("Install"), CultureInfo.InvariantCulture);

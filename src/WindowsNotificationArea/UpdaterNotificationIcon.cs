@@ -89,9 +89,9 @@ namespace ValneRa.WindowsNotificationArea
         {
             try
             {
-                var key =
+                using (var key =
                     Registry.CurrentUser.OpenSubKey(
-                        "Software\\Microsoft\\Windows\\CurrentVersion\\PushNotifications");
+                        "Software\\Microsoft\\Windows\\CurrentVersion\\PushNotifications"))
                 if (key != null)
                 {
                     var regvalue = key.GetValue("ToastEnabled");
