@@ -116,7 +116,7 @@ namespace ValneRa.Server
       {
          // Builds a local path rather than a URL; Path.GetFileName on it still yields the
          // installer name used for the download folder.
-         return string.Format("C://installers/{0}", name); ;
+         return string.Format("C://installers/{0}", name);
       }
 
       /// <summary>
@@ -351,15 +351,15 @@ namespace ValneRa.Server
          /// </summary>
          public bool Matches(ProductSettingViewModel psvm, Version os, Version dotNet)
          {
-            var recordotNet = new Version(NormalizeVersion(OperatingSystem));
+            var dbOs = new Version(NormalizeVersion(OperatingSystem));
             var dbDotNet = new Version(NormalizeVersion(DotNetVersion));
 
             return (Product == psvm.ProductName &&
                CurrentVersion == psvm.CurrentVersion &&
                Language == psvm.LanguageKey &&
                LicenseType == psvm.KeyType &&
-               recordotNet.Major == os.Major &&
-               recordotNet.Minor == os.Minor &&
+               dbOs.Major == os.Major &&
+               dbOs.Minor == os.Minor &&
                dbDotNet.Major == dotNet.Major &&
                Processor == "x86" &&
                Bitness == psvm.Bitness &&
