@@ -150,16 +150,16 @@ namespace ValneRa
 
                 var update = CheckingState.GetUpdate(setting); // gets next update and will error out if we should not be checking
 
-                var update2 = new ProductUpdateViewModel(new KeyValuePair<string, string>(_productNameToCheck, _productVersionToCheck));
+                var storedUpdate = new ProductUpdateViewModel(new KeyValuePair<string, string>(_productNameToCheck, _productVersionToCheck));
                 try
                 {
-                    update2.ReadFromSettingsFile();
+                    storedUpdate.ReadFromSettingsFile();
 
                     if (!Version.TryParse(_productVersionToCheck, out installedVersion))
                     {
                         installedVersion = null;
                     }
-                    if (!Version.TryParse(update2.NextVersion, out alreadyFoundVersion))
+                    if (!Version.TryParse(storedUpdate.NextVersion, out alreadyFoundVersion))
                     {
                         alreadyFoundVersion = null;
                     }
@@ -172,7 +172,7 @@ namespace ValneRa
                 }
                 finally
                 {
-                    update2.Dispose();
+                    storedUpdate.Dispose();
                 }
             }
             finally
@@ -360,12 +360,11 @@ namespace ValneRa
         {
             // NextRun set above is saved here too, together with the cleared server data, so the
             // next check starts without stale download info.
-            var empty = string.Empty;
-            product.FileHashCode = empty;
-            product.NextVersion = empty;
+            product.FileHashCode = string.Empty;
+            product.NextVersion = string.Empty;
             product.InfoUrl = null;
             product.DownloadUrl = null;
-            product.LocalFilePath = empty;
+            product.LocalFilePath = string.Empty;
             product.SaveToSettingsFile();
         }
 
