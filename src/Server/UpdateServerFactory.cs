@@ -17,8 +17,7 @@ namespace ValneRa.Server
          // The UpdateServer setting names the server as "assembly!type", by default the web
          // service; RennoRex!ValneRa.Server.MockServer reads a local file instead.
          var name = Settings.UpdateServer.Split('!');
-         IUpdateServer result = (IUpdateServer)System.Activator.CreateInstance(name[0], name[1]).Unwrap();
-         return result;
+         return (IUpdateServer)System.Activator.CreateInstance(name[0], name[1]).Unwrap();
       }
    }
 }

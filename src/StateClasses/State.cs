@@ -72,12 +72,12 @@ namespace ValneRa.StateClasses
       internal virtual void HandleComplete()
       {
          // Store current StatusValue then change it to an adjacent 'Complete' state
-         var currwas = ProductUpdate.CurrentStatus;
+         var originalStatus = ProductUpdate.CurrentStatus;
          // Relies on the enum layout: a pending or working value plus two is its complete value.
          ProductUpdate.CurrentStatus += 2;           // adjacent COMPLETE state = Original + 2; fails assuming CurrentStatus is FAILED
 
          // Switches on the value before the increment.
-         switch (currwas)
+         switch (originalStatus)
          {
             case StatusValue.UpdatesAvailable:
                // When the product is running the complete state is saved; otherwise settings stay
